@@ -1,10 +1,12 @@
 using Microsoft.EntityFrameworkCore;
 using SqlCommandMonitor;
+using SqlCommandMonitor.Dashboard;
 using SqlCommandMonitor.Interceptor;
 
 var builder = WebApplication.CreateBuilder(args);
 
 builder.Services.AddSqlCommandMonitor(options => builder.Configuration.GetSection("SqlCommandMonitor").Bind(options));
+builder.Services.AddSqlCommandMonitorDashboard(options => builder.Configuration.GetSection("SqlCommandMonitorDashboard").Bind(options));
 builder.Services.AddDbContext<TodoDbContext>((sp, options) => options
     .UseSqlite(builder.Configuration.GetConnectionString("Todos"))
     .AddInterceptors(sp.GetRequiredService<DbCommandMonitorInterceptor>()));
@@ -17,6 +19,8 @@ using (var scope = app.Services.CreateScope())
 }
 
 app.UseSqlCommandMonitor();
+app.UseSqlCommandMonitorDashboard();
+app.MapStaticAssets();
 
 app.MapGet("/todos", async (TodoDbContext db) => await db.Todos.ToListAsync());
 

@@ -19,10 +19,10 @@ public static class DashboardExtensions
     {
         var options = new DashboardOptions();
         configure?.Invoke(options);
+        services.AddSingleton(options);
         if (!options.Enabled)
             return services;
 
-        services.AddSingleton(options);
         services.AddRazorPages();
         services.AddRazorComponents().AddInteractiveServerComponents();
         services.AddScoped<IMonitorDataRefreshService, MonitorDataRefreshService>();
