@@ -17,6 +17,8 @@ public class CaptureTests
 
     private static int Line([CallerLineNumber] int line = 0) => line;
 
+    private static (int Count, int Line) CountItems(ItemDbContext db) => (db.Items.Count(), Line());
+
     [Fact]
     public async Task Records_reads_writes_and_caller_but_not_failures()
     {
@@ -37,6 +39,11 @@ public class CaptureTests
         Assert.Null(read.AffectedRows);
         Assert.Equal(nameof(Records_reads_writes_and_caller_but_not_failures), read.CallingMethod);
         Assert.Equal($"{typeof(CaptureTests).FullName}:{line}", read.SourceFileLine);
+
+        var (_, syncLine) = CountItems(db);
+        var counted = buffer.GetSnapshot()[^1];
+        Assert.Equal(nameof(CountItems), counted.CallingMethod);
+        Assert.Equal($"{typeof(CaptureTests).FullName}:{syncLine}", counted.SourceFileLine);
 
         db.Database.ExecuteSqlRaw("UPDATE Items SET Name = 'c'");
         var update = buffer.GetSnapshot()[^1];

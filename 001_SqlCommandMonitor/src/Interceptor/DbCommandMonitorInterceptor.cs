@@ -126,8 +126,8 @@ public sealed class DbCommandMonitorInterceptor : DbCommandInterceptor
             }
 
             // Strip the nested-class suffix so we see the real owning class,
-            // e.g. "SessionService+<>c__DisplayClass..." -> "SessionService".
-            var declaringTypeName = type.DeclaringType?.FullName;
+            // e.g. "SessionService+<>c__DisplayClass..." -> "SessionService". A top-level type is its own owner.
+            var declaringTypeName = (type.DeclaringType ?? type).FullName;
 
             if (string.IsNullOrWhiteSpace(declaringTypeName))
             {
