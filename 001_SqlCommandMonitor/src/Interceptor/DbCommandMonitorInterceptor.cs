@@ -617,9 +617,9 @@ public sealed class DbCommandMonitorInterceptor : DbCommandInterceptor
             return result;
         }
 
-        public override async Task<bool> ReadAsync(CancellationToken cancelationToken)
+        public override async Task<bool> ReadAsync(CancellationToken cancellationToken)
         {
-            var result = await _innerReader.ReadAsync(cancelationToken);
+            var result = await _innerReader.ReadAsync(cancellationToken);
 
             if (result)
             {
@@ -634,9 +634,9 @@ public sealed class DbCommandMonitorInterceptor : DbCommandInterceptor
         /// </summary>
         public override bool NextResult() => _innerReader.NextResult();
 
-        public override async Task<bool> NextResultAsync(CancellationToken cancelationToken)
+        public override async Task<bool> NextResultAsync(CancellationToken cancellationToken)
         {
-            return await _innerReader.NextResultAsync(cancelationToken);
+            return await _innerReader.NextResultAsync(cancellationToken);
         }
 
         public override int FieldCount => _innerReader.FieldCount;
