@@ -69,8 +69,8 @@ public sealed class MonitorDataLogger : IMonitorDataLogger
             monitorData.HttpRoute ?? "N/A",
             monitorData.CallingMethod ?? "N/A",
             monitorData.SourceFileLine ?? "N/A",
-            monitorData.AffectedRows.HasValue ? (object)monitorData.AffectedRows : "N/A",
-            monitorData.ReadRows.HasValue ? (object)monitorData.ReadRows : "N/A",
+            monitorData.AffectedRows.HasValue ? monitorData.AffectedRows : "N/A",
+            monitorData.ReadRows.HasValue ? monitorData.ReadRows : "N/A",
             durationMs,
             monitorData.SqlCommand.Replace("\r\n", "\r\n" + _sqlIndent).TrimEnd());
     }
